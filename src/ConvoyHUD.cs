@@ -360,8 +360,8 @@ public sealed class ConvoyHUD : MonoBehaviour
         float noticeH = layout.Short ? 24f : 30f;
         float noticeX = layout.Compact ? inset : inset + squadW + cardGap;
         float noticeRight = layout.Compact ? layout.Width - inset : layout.Width - inset - weaponW - cardGap;
-        bool threatAvailable = run.TryReadTarget(leftSide: true, out var threat);
-        bool celebrationAvailable = run.TryReadTarget(leftSide: false, out var celebration);
+        bool threatAvailable = run.TryReadTarget(left: true, out var threat);
+        bool celebrationAvailable = run.TryReadTarget(left: false, out var celebration);
         bool anyTarget = threatAvailable || celebrationAvailable;
         if (anyTarget) noticeH = layout.Short ? 34f : 43f;
 

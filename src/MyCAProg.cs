@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public enum RunPhase { Ready, Playing, Paused, BetweenLevels, Won, Lost }
+public enum RunPhase { Title, Playing, Paused, BetweenLevels, Won, Lost }
 
 internal readonly struct ConvoyViewport
 {
