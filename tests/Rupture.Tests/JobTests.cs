@@ -107,6 +107,8 @@ public class JobTests
         Assert.True(ready);
         Assert.Equal(1, run.Weapon);
         Assert.Equal("Éventail  •  module équipé", run.Notice);
+        StandIn.Frame();
+        Assert.True(Play.Shows("PORTÉE   19 m"));
         Assert.Contains("Équipement", StandIn.Heard);
     }
 
@@ -126,10 +128,15 @@ public class JobTests
     {
         ConvoyRun run = Play.Start();
         StandIn.Hold(KeyCode.LeftArrow);
-        Assert.True(Play.Until(() => run.Phase == RunPhase.Lost, 120f));
+        var notices = new List<string>();
+        Assert.True(Play.Until(() => run.Phase == RunPhase.Lost, 120f, null, notices));
         StandIn.Release(KeyCode.LeftArrow);
         StandIn.Frame();
         Assert.Equal(0, run.LineIntegrity);
+        // The last soldier is never lost: a foe costs a line point instead, the giant its two.
+        Assert.Equal(1, run.Count);
+        Assert.Contains("Ligne franchie  •  Défense −1", notices);
+        Assert.Contains("Ligne franchie  •  Défense −2", notices);
         Assert.True(Play.Shows("LIGNE ROMPUE"));
         Assert.Contains("Ligne franchie", StandIn.Heard);
         Assert.Contains("Ligne rompue", StandIn.Heard);

@@ -1,0 +1,191 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The rules the jobs rest on, each reached through play or through the game's own types.
+public class SquadRules
+{
+    [Fact]
+    public void TheLaneNarrowsAsTheFormationWidens()
+    {
+        ConvoyRun run = Play.Start();
+        Assert.True(Play.Until(() => run.Count == ConvoyRun.SquadCapacity, 15f, () => Play.SteerToOffer(run)));
+        Play.Set(KeyCode.RightArrow, false);
+        StandIn.Hold(KeyCode.LeftArrow);
+        StandIn.Run(2f);
+        // Six columns: 5.34 − 5 × 0.39.
+        Assert.Equal(-3.39f, Play.Squad(run).localPosition.x, 3);
+    }
+
+    [Fact]
+    public void TheBeaconCardProjectsTheSquadUpToTheCap()
+    {
+        ConvoyRun run = Play.Start();
+        Assert.True(Play.Until(() => run.ActiveMultiplier == 5, 10f, () => Play.SteerToOffer(run)));
+        StandIn.Frame();
+        Assert.True(Play.Shows("×5  ·  5 soldats"));
+        Assert.True(Play.Until(() => run.ActiveMultiplier == 20, 10f, () => Play.SteerToOffer(run)));
+        StandIn.Frame();
+        Assert.True(Play.Shows("×20  ·  18 soldats"));
+    }
+}
+
+public class BreachRules
+{
+    [Fact]
+    public void ASquadLosesSoldiersFirstAndTheGiantTwo()
+    {
+        ConvoyRun run = Play.Start();
+        Assert.True(Play.Until(() => run.Count == ConvoyRun.SquadCapacity, 15f, () => Play.SteerToOffer(run)));
+        Play.Set(KeyCode.RightArrow, false);
+        StandIn.Hold(KeyCode.LeftArrow);
+        var notices = new List<string>();
+        Assert.True(Play.Until(() => run.Count == 1, 40f, null, notices));
+        Assert.Contains("Ligne franchie  •  Effectif −1", notices);
+        Assert.Contains("Ligne franchie  •  Défense −2  •  Effectif −2", notices);
+    }
+
+    [Fact]
+    public void AnUrgentThreatCostsThreePoints()
+    {
+        Assert.Contains("Ligne franchie  •  Défense −3  •  Effectif −1", Campaign.Played.Value.Notices);
+    }
+}
+
+public class OfferRules
+{
+    [Fact]
+    public void TheFirstCrateIsPricedForItsSectorAndUnlocksAtZero()
+    {
+        ConvoyRun run = Play.Start();
+        // An urgent fan module in sector 1: 3 + 8 health budget, priced 3 + (11 − 3) / 2.
+        Assert.True(Play.Until(() => Play.Shows("7 / 7 PV"), 30f, () => Play.SteerToOffer(run)));
+        Assert.True(Play.ShowsPart("→  Éventail  ·  "));
+        Assert.True(Play.Until(() => Play.Shows("PRÊT  ·  à saisir"), 10f, () => Play.SteerToOffer(run)));
+    }
+
+    [Fact]
+    public void AnUnshotBeaconLeavesWithoutAMessage()
+    {
+        ConvoyRun run = Play.Start();
+        StandIn.Hold(KeyCode.RightArrow);
+        var notices = new List<string>();
+        Assert.True(Play.Until(() => run.ActiveMultiplier == 1, 5f));
+        Assert.True(Play.Until(() => run.ActiveMultiplier == 0, 15f, null, notices));
+        Assert.DoesNotContain("Multiplicateur manqué", notices);
+    }
+
+    [Fact]
+    public void ADockedCrateIsWithdrawnAfterItsDockTime()
+    {
+        ConvoyRun run = Play.Start();
+        Assert.True(Play.Until(() => run.Wave == 2, 40f, () => Play.Steer(run)));
+        Play.Set(KeyCode.LeftArrow, false);
+        StandIn.Hold(KeyCode.RightArrow);
+        // The rail module of sector 2 docks on the left, out of the squad's line of fire.
+        Assert.True(Play.Until(() => Play.ShowsPart("←  Perforant  ·  "), 10f));
+        Assert.True(Play.Until(() => !Play.ShowsPart("←  Perforant  ·  "), 25f));
+        Assert.Equal(0, run.RailModules);
+    }
+}
+
+public class WeaponRules
+{
+    [Fact]
+    public void ModulesCombineAndSpecialWeaponsKeepThem()
+    {
+        var arms = Campaign.Played.Value.Arms;
+        Assert.Equal(new[] { (1, 1, 0), (3, 1, 1), (8, 1, 1), (9, 1, 1), (9, 2, 2) }, arms.Take(5));
+        Assert.All(arms, a => Assert.InRange(a.fan + a.rail, 0, 4));
+        Assert.Contains("Cyclone  •  perforant monté", Campaign.Played.Value.Notices);
+        Assert.Contains("Surcharge  •  cadence accélérée", Campaign.Played.Value.Notices);
+    }
+
+    [Fact]
+    public void EachEquippedWeaponFiresItsOwnVolley()
+    {
+        Campaign campaign = Campaign.Played.Value;
+        foreach (int weapon in campaign.Arms.Select(a => a.weapon).Distinct())
+            Assert.Contains(weapon == 0 ? "Fusil" : ConvoyRun.WeaponNames[weapon], campaign.Heard);
+    }
+}
+
+public class WaveRules
+{
+    [Fact]
+    public void WavesLengthenEachSectorAndALevelsLastWaitsForAClearField()
+    {
+        var waves = Campaign.Played.Value.Waves;
+        for (int i = 1; i < waves.Count; i++)
+        {
+            int sector = (waves[i - 1].level - 1) * 3 + waves[i - 1].wave - 1;
+            float length = waves[i].time - waves[i - 1].time, duration = 32f + sector * 2f;
+            if (waves[i - 1].wave < ConvoyRun.WavesPerLevel) Assert.Equal(duration, length, 1);
+            else Assert.True(length > duration + 1f);
+        }
+    }
+
+    [Fact]
+    public void TheLineIsRepairedAfterAWaveUnlessItsThreatBroke()
+    {
+        List<string> notices = Campaign.Played.Value.Notices;
+        int broken = notices.IndexOf("Ligne franchie  •  Défense −3  •  Effectif −1");
+        Assert.Equal("Vague 2  •  Écluse rouge", notices.Skip(broken).First(n => n.StartsWith("Vague")));
+        Assert.Contains("Vague 3  •  Défense +1", notices);
+    }
+}
+
+public class PauseRules
+{
+    [Fact]
+    public void PausedTimeStandsStillAndResumingPlaysNoStartChime()
+    {
+        ConvoyRun run = Play.Start();
+        StandIn.Run(1f);
+        StandIn.Press(KeyCode.P);
+        (float progress, int shots) = (run.Progress, run.ShotsFired);
+        StandIn.Run(2f);
+        Assert.Equal((progress, shots), (run.Progress, run.ShotsFired));
+        StandIn.Press(KeyCode.P);
+        StandIn.Run(1f);
+        Assert.Single(StandIn.Heard, "Départ");
+        Assert.True(run.Progress > progress);
+    }
+
+    [Fact]
+    public void LosingFocusOnTheTitleKeepsTheTitle()
+    {
+        ConvoyRun run = Play.Boot();
+        StandIn.Focus(false);
+        Assert.Equal(RunPhase.Title, run.Phase);
+    }
+}
+
+public class ViewportRules
+{
+    [Fact]
+    public void ThresholdsSplitStandardCompactNarrowAndShort()
+    {
+        // At height 580 (326 when short) the scale is 1, so the width in units is the width in pixels.
+        Assert.False(new ConvoyViewport(750, 580).Compact);
+        Assert.True(new ConvoyViewport(749, 580).Compact);
+        Assert.False(new ConvoyViewport(555, 580).Narrow);
+        Assert.True(new ConvoyViewport(554, 580).Narrow);
+        Assert.True(new ConvoyViewport(1000, 500).Short);
+        Assert.False(new ConvoyViewport(1000, 501).Short);
+        Assert.True(new ConvoyViewport(929, 326).Compact);
+        Assert.False(new ConvoyViewport(930, 326).Compact);
+    }
+
+    [Fact]
+    public void ScaleFitsTheReferenceAndWideScreensCentreTheAction()
+    {
+        var built = new ConvoyViewport(1280, 546);
+        Assert.Equal(0.94f, built.Scale, 2);
+        Assert.Equal(1.36f, new ConvoyViewport(960, 444).Scale, 2);
+        var wide = new ConvoyViewport(2000, 580);
+        Assert.Equal(325f, wide.ActionInset, 3);
+        Assert.Equal(16f, built.ActionInset, 3);
+    }
+}
