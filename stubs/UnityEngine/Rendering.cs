@@ -18,7 +18,7 @@ namespace UnityEngine.Rendering
 namespace UnityEngine
 {
     public enum CameraClearFlags { SolidColor = 2 }
-    public enum ColorSpace { Gamma = 0, Linear = 1 }
+    public enum ColorSpace { Linear = 1 }
     public enum FilterMode { Bilinear = 1 }
     public enum LightShadows { None = 0 }
     public enum LightType { Directional = 1, Point = 2 }

@@ -75,6 +75,14 @@ internal static class Play
         Set(KeyCode.RightArrow, aim > x + 0.15f);
     }
 
+    // Grows the squad to its cap on the first beacon, then holds it to the left.
+    public static void FullSquadHeldLeft(ConvoyRun run)
+    {
+        Assert.True(Until(() => run.Count == ConvoyRun.SquadCapacity, 15f, () => SteerToOffer(run)));
+        Set(KeyCode.RightArrow, false);
+        StandIn.Hold(KeyCode.LeftArrow);
+    }
+
     public static void Set(KeyCode key, bool held)
     {
         if (held) StandIn.Hold(key);

@@ -10,9 +10,7 @@ public class SquadRules
     public void TheLaneNarrowsAsTheFormationWidens()
     {
         ConvoyRun run = Play.Start();
-        Assert.True(Play.Until(() => run.Count == ConvoyRun.SquadCapacity, 15f, () => Play.SteerToOffer(run)));
-        Play.Set(KeyCode.RightArrow, false);
-        StandIn.Hold(KeyCode.LeftArrow);
+        Play.FullSquadHeldLeft(run);
         StandIn.Run(2f);
         // Six columns: 5.34 − 5 × 0.39.
         Assert.Equal(-3.39f, Play.Squad(run).localPosition.x, 3);
@@ -37,9 +35,7 @@ public class BreachRules
     public void ASquadLosesSoldiersFirstAndTheGiantTwo()
     {
         ConvoyRun run = Play.Start();
-        Assert.True(Play.Until(() => run.Count == ConvoyRun.SquadCapacity, 15f, () => Play.SteerToOffer(run)));
-        Play.Set(KeyCode.RightArrow, false);
-        StandIn.Hold(KeyCode.LeftArrow);
+        Play.FullSquadHeldLeft(run);
         var notices = new List<string>();
         Assert.True(Play.Until(() => run.Count == 1, 40f, null, notices));
         Assert.Contains("Ligne franchie  •  Effectif −1", notices);
