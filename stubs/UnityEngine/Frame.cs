@@ -122,7 +122,7 @@ namespace UnityEngine
         internal static void Reset(int screenWidth, int screenHeight)
         {
             foreach (GameObject item in gameObjects.ToArray()) item.DestroyNow();
-            foreach (Object item in pendingDestroy) item.DestroyNow();
+            foreach (Object item in pendingDestroy.ToArray()) item.DestroyNow();
             gameObjects.Clear(); scripts.Clear(); cameras.Clear(); plates.Clear(); pendingDestroy.Clear();
             shown.Clear(); heard.Clear(); held.Clear(); previous.Clear(); down.Clear(); events.Clear();
             mouse = Vector2.zero;

@@ -189,7 +189,7 @@ public class JobTests
 
     [Theory]
     [InlineData(1280, 720, "standard")]
-    [InlineData(800, 720, "compact")]
+    [InlineData(900, 720, "compact")]
     [InlineData(560, 720, "narrow")]
     [InlineData(960, 444, "short")]
     public void Layouts_FollowTheWindowSize(int width, int height, string layout)

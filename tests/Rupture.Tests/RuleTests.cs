@@ -76,13 +76,15 @@ public class OfferRules
     public void ADockedCrateIsWithdrawnAfterItsDockTime()
     {
         ConvoyRun run = Play.Start();
-        Assert.True(Play.Until(() => run.Wave == 2, 40f, () => Play.Steer(run)));
-        Play.Set(KeyCode.LeftArrow, false);
-        StandIn.Hold(KeyCode.RightArrow);
-        // The rail module of sector 2 docks on the left, out of the squad's line of fire.
-        Assert.True(Play.Until(() => Play.ShowsPart("←  Perforant  ·  "), 10f));
-        Assert.True(Play.Until(() => !Play.ShowsPart("←  Perforant  ·  "), 25f));
-        Assert.Equal(0, run.RailModules);
+        // The rail module of sector 2 docks on the left; the squad keeps off it.
+        Assert.True(Play.Until(() => run.Wave == 2 && Play.Field(run).Any(t => t.name == "Caisse"), 50f, () => Play.Steer(run)));
+        Transform crate = Play.Field(run).Single(t => t.name == "Caisse");
+        Assert.True(Play.Until(() => !crate, 25f, () =>
+        {
+            Play.Steer(run);
+            if (Play.Squad(run).localPosition.x < -1f) Play.Set(KeyCode.LeftArrow, false);
+        }));
+        Assert.Equal((RunPhase.Playing, 0), (run.Phase, run.RailModules));
     }
 }
 
