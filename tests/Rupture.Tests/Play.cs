@@ -100,6 +100,9 @@ internal sealed class Campaign
     public readonly List<(int level, int wave, float time)> Waves = new List<(int, int, float)>();
     public readonly List<(Color sun, Color fog, string district)> Looks = new List<(Color, Color, string)>();
     public readonly List<string[]> Summaries = new List<string[]>();
+    // Each volley's time, with the weapon, modules, surge and level it was fired under.
+    public readonly List<(float time, (int weapon, int fan, int rail, bool surge, int level) arms)> Volleys
+        = new List<(float, (int, int, int, bool, int))>();
     public readonly string[] Heard;
     public readonly RunPhase End;
 
@@ -107,7 +110,7 @@ internal sealed class Campaign
     {
         ConvoyRun run = Play.Start();
         Transform districts = run.transform.Find("Embarcadère/Stations littorales");
-        int level = 0, wave = 0, looked = 0;
+        int level = 0, wave = 0, looked = 0, shots = 0;
         for (int frame = 0; frame < 60 * 600; frame++)
         {
             if (run.Wave != wave || run.Level != level) Waves.Add((level = run.Level, wave = run.Wave, frame / 60f));
@@ -124,6 +127,9 @@ internal sealed class Campaign
             if (run.Phase != RunPhase.Playing) break;
             Play.Steer(run);
             StandIn.Frame();
+            if (run.ShotsFired != shots)
+                Volleys.Add((frame / 60f, (run.Weapon, run.FanModules, run.RailModules, run.Overdrive > 0f, run.Level)));
+            shots = run.ShotsFired;
             // The view takes a new sector's look in the first frame played in it.
             if (run.Level == looked) continue;
             looked = run.Level;

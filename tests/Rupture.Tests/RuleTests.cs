@@ -101,6 +101,27 @@ public class WeaponRules
     }
 
     [Fact]
+    public void VolleysKeepEachWeaponsCadenceAndTheSurgeQuickensIt()
+    {
+        // Runs of volleys fired one after the other under the same arms.
+        var runs = new List<((int weapon, int fan, int rail, bool surge, int level) arms, List<float> times)>();
+        foreach (var volley in Campaign.Played.Value.Volleys)
+        {
+            if (runs.Count == 0 || runs[^1].arms != volley.arms) runs.Add((volley.arms, new List<float>()));
+            runs[^1].times.Add(volley.time);
+        }
+        runs.RemoveAll(r => r.times.Count < 10);
+        Assert.Contains(runs, r => r.arms.surge);
+        foreach (((int weapon, int fan, int rail, bool surge, int _), List<float> times) in runs)
+        {
+            float interval = weapon == ConvoyRun.Nova ? 0.62f : weapon == ConvoyRun.Tesla ? 0.52f
+                : weapon == ConvoyRun.Cyclone ? 0.46f : rail == 2 ? 0.5f : rail > 0 ? 0.43f : fan > 0 ? 0.36f : 0.23f;
+            // The first interval of a run may be cut short by the equip or by a new sector.
+            Assert.Equal(surge ? interval * 0.66f : interval, (times[^1] - times[1]) / (times.Count - 2), 2);
+        }
+    }
+
+    [Fact]
     public void EachEquippedWeaponFiresItsOwnVolley()
     {
         Campaign campaign = Campaign.Played.Value;
