@@ -61,16 +61,19 @@ internal static class Play
         Transform threat = field.FirstOrDefault(t => t.Find("PV de la menace") && t.localPosition.z < 15f);
         Transform target = threat ?? field.FirstOrDefault(t => t.name == "Multiplicateur" || t.name == "Caisse")
             ?? field.OrderBy(t => t.localPosition.z).FirstOrDefault();
-        float x = Squad(run).localPosition.x, aim = target ? target.localPosition.x : 0f;
-        Set(KeyCode.LeftArrow, aim < x - 0.15f);
-        Set(KeyCode.RightArrow, aim > x + 0.15f);
+        SteerTo(run, target ? target.localPosition.x : 0f);
     }
 
     // Steers toward the beacon or crate on offer only.
     public static void SteerToOffer(ConvoyRun run)
     {
         Transform offer = Field(run).FirstOrDefault(t => t.name == "Multiplicateur" || t.name == "Caisse");
-        float x = Squad(run).localPosition.x, aim = offer ? offer.localPosition.x : x;
+        SteerTo(run, offer ? offer.localPosition.x : Squad(run).localPosition.x);
+    }
+
+    private static void SteerTo(ConvoyRun run, float aim)
+    {
+        float x = Squad(run).localPosition.x;
         Set(KeyCode.LeftArrow, aim < x - 0.15f);
         Set(KeyCode.RightArrow, aim > x + 0.15f);
     }
