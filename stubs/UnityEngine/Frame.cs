@@ -114,7 +114,7 @@ namespace UnityEngine
         internal static HashSet<KeyCode> previous = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         internal static readonly List<(EventType, Vector2)> events = new List<(EventType, Vector2)>();
         internal static Vector2 mouse;
-        internal static int width = 1280, height = 720, frameCount, serial;
+        internal static int width = 1280, height = 720, frameCount;
         internal static float time;
         internal static bool focused = true;
         internal static Vector2 pressedAt = new Vector2(-1f, -1f);
@@ -139,8 +139,8 @@ namespace UnityEngine
             if (part is Camera camera) cameras.Add(camera);
             if (part is TextMesh plate) plates.Add(plate);
             if (part is not MonoBehaviour script) return;
-            script.serial = serial++;
             script.order = script.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            // Execution order first, then creation order.
             int at = scripts.FindLastIndex(other => other.order <= script.order) + 1;
             scripts.Insert(at, script);
         }
