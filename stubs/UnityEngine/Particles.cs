@@ -15,7 +15,6 @@ namespace UnityEngine
         private MinMaxCurve startLifetime, startSpeed, gravityModifier, size;
         private ParticleSystemSimulationSpace simulationSpace;
         private MinMaxGradient fade;
-        private bool playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -23,12 +22,8 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
-        public void Play() => playing = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            playing = false;
-            particleCount = 0;
-        }
+        public void Play() { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => particleCount = 0;
         public void Emit(EmitParams emitParams, int count) => particleCount = Mathf.Min(maxParticles, particleCount + count);
 
         public struct MainModule
@@ -147,10 +142,10 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         private float[] samples;
-        private int channels, frequency;
+        private int channels;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+            => new AudioClip { name = name, samples = new float[lengthSamples * channels], channels = channels };
 
         public bool SetData(float[] data, int offsetSamples)
         {

@@ -309,7 +309,10 @@ namespace UnityEngine
     {
         internal int size;
         public Material material { get; set; }
+        // Never raised: the stand-in never rebuilds a font texture.
+#pragma warning disable CS0067
         public static event Action<Font> textureRebuilt;
+#pragma warning restore CS0067
 
         internal static Font Make(string name, int size)
         {
