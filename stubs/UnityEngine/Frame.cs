@@ -126,6 +126,7 @@ namespace UnityEngine
             gameObjects.Clear(); scripts.Clear(); cameras.Clear(); plates.Clear(); pendingDestroy.Clear();
             shown.Clear(); heard.Clear(); held.Clear(); previous.Clear(); down.Clear(); events.Clear();
             mouse = Vector2.zero;
+            pressedAt = new Vector2(-1f, -1f);
             width = screenWidth;
             height = screenHeight;
             frameCount = 0;
