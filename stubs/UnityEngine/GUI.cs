@@ -15,11 +15,7 @@ namespace UnityEngine
         // In GUI space: the screen position taken through the inverse of GUI.matrix.
         public Vector2 mousePosition
         {
-            get
-            {
-                Vector3 p = GUI.matrix.inverse.MultiplyPoint3x4(new Vector3(screenPosition.x, screenPosition.y, 0f));
-                return new Vector2(p.x, p.y);
-            }
+            get => GUI.ToGui(screenPosition);
             set => screenPosition = GUI.ToScreen(value);
         }
     }
@@ -37,6 +33,12 @@ namespace UnityEngine
             return new Vector2(p.x, p.y);
         }
 
+        internal static Vector2 ToGui(Vector2 point)
+        {
+            Vector3 p = matrix.inverse.MultiplyPoint3x4(new Vector3(point.x, point.y, 0f));
+            return new Vector2(p.x, p.y);
+        }
+
         private static void Record(string kind, string text, Rect position)
         {
             if (Event.current?.type != EventType.Repaint) return;
@@ -51,8 +53,7 @@ namespace UnityEngine
         {
             Event e = Event.current;
             if (e == null || e.type != EventType.MouseUp || !position.Contains(e.mousePosition)) return false;
-            Vector3 pressed = matrix.inverse.MultiplyPoint3x4(new Vector3(Engine.pressedAt.x, Engine.pressedAt.y, 0f));
-            if (!position.Contains(new Vector2(pressed.x, pressed.y))) return false;
+            if (!position.Contains(ToGui(Engine.pressedAt))) return false;
             e.type = EventType.Used;
             return true;
         }
