@@ -1443,7 +1443,7 @@ public static class ConvoyArt
     static void Signal(Transform owner, float height, float diameter, Material material)
     {
         var lamp = Surface(owner, "Feu de navigation", diameter, diameter, material);
-        lamp.localPosition = V(0f, height, 0f);
+        lamp.localPosition = V(0f, height, -diameter * .5f);
         lamp.GetComponent<MeshRenderer>().receiveShadows = false;
     }
     static void Waterline(Transform structure, float width, float length, bool circular = false)

@@ -235,6 +235,16 @@ public class JobTests
         Assert.Equal(new Color(.6f, .53f, .49f), looks[1].fog);
         Assert.Equal(new Color(.82f, .89f, 1f), looks[2].sun);
         Assert.Equal(3, looks.Select(look => look.district).Distinct().Count());
+        // Each navigation lamp's quad is centred on its lantern.
+        var lamps = Object.FindAnyObjectByType<ConvoyRun>().GetComponentsInChildren<Transform>(true)
+            .Where(node => node.name == "Feu de navigation").ToArray();
+        Assert.Equal(20, lamps.Length);
+        foreach (Transform lamp in lamps)
+        {
+            Vector3 centre = lamp.TransformPoint(lamp.GetComponent<MeshFilter>().sharedMesh.bounds.center);
+            Assert.Equal(0f, (new Vector2(centre.x, centre.z)
+                - new Vector2(lamp.parent.position.x, lamp.parent.position.z)).magnitude, 3);
+        }
     }
 
     [Fact]
