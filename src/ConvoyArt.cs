@@ -1475,11 +1475,11 @@ public static class ConvoyArt
     public static void SetHarborSector(int level)
     {
         if (!scenery) return;
-        int v = Mathf.Clamp(level - 1, 0, 2);
+        int district = Mathf.Clamp(level - 1, 0, 2);
         for (int i = 0; i < scenery.childCount; i++)
-            scenery.GetChild(i).gameObject.SetActive(i == v);
+            scenery.GetChild(i).gameObject.SetActive(i == district);
         // Both shaders receive the 0-based district index.
-        pavement.SetFloat("_Sector", v); sea.SetFloat("_Sector", v);
+        pavement.SetFloat("_Sector", district); sea.SetFloat("_Sector", district);
     }
     internal static void SetHarborReflection(RenderTexture texture)
     {

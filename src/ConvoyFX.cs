@@ -21,7 +21,7 @@ public sealed class ConvoyFX : MonoBehaviour
     Material crystalField;
     uint seed = 120421;
     float clock;
-    int lastFrame = -1, emitter, leader, volley, squadSize;
+    int lastFrame = -1, shooter, leader, volley, squadSize;
     ImpactSmoke smoke;
     Camera lens;
     ConvoyRun run;
@@ -481,7 +481,7 @@ public sealed class ConvoyFX : MonoBehaviour
         // Shooter, squad size and volley are stored before the per-frame cap, so the next Tracer
         // call classifies its prism shot by this Muzzle call even when the flash itself was
         // dropped.
-        active.emitter = soldier; active.squadSize = count; active.volley = volley;
+        active.shooter = soldier; active.squadSize = count; active.volley = volley;
         // The leader is the middle soldier shifted by the volley: count 5, volley 3 gives (3 + 2)
         // % 5 = 0. Max(1, count) keeps a zero count from dividing by zero.
         active.leader = (volley + count / 2) % Mathf.Max(1, count);
@@ -647,9 +647,9 @@ public sealed class ConvoyFX : MonoBehaviour
             // 0.048 and 0.072, on the side set by volley parity, is a cinder. All others draw
             // nothing.
             float lane = shot.forward.x;
-            if (active.emitter == active.leader && lane > 0 && lane < .030f) part = PrismPart.Core;
-            else if (active.emitter == active.leader && Mathf.Abs(lane) > .10625f) part = PrismPart.Wing;
-            else if (active.squadSize > 1 && active.emitter == (active.leader + 1) % active.squadSize &&
+            if (active.shooter == active.leader && lane > 0 && lane < .030f) part = PrismPart.Core;
+            else if (active.shooter == active.leader && Mathf.Abs(lane) > .10625f) part = PrismPart.Wing;
+            else if (active.squadSize > 1 && active.shooter == (active.leader + 1) % active.squadSize &&
                      lane * (active.volley % 2 == 0 ? 1 : -1) > .048f && Mathf.Abs(lane) < .072f) part = PrismPart.Cinder;
         }
         active.beams[shot] = new TracerView { weapon = weapon, part = part, born = active.clock };

@@ -360,9 +360,9 @@ public sealed class ConvoyHUD : MonoBehaviour
         float noticeH = layout.Short ? 24f : 30f;
         float noticeX = layout.Compact ? inset : inset + squadW + cardGap;
         float noticeRight = layout.Compact ? layout.Width - inset : layout.Width - inset - weaponW - cardGap;
-        bool threatAvailable = run.TryReadTarget(left: true, out var threat);
-        bool celebrationAvailable = run.TryReadTarget(left: false, out var celebration);
-        bool anyTarget = threatAvailable || celebrationAvailable;
+        bool leftAvailable = run.TryReadTarget(left: true, out var leftTarget);
+        bool rightAvailable = run.TryReadTarget(left: false, out var rightTarget);
+        bool anyTarget = leftAvailable || rightAvailable;
         if (anyTarget) noticeH = layout.Short ? 34f : 43f;
 
         // Cards stack above the action row, at full width, on compact screens or when the gap
@@ -384,8 +384,8 @@ public sealed class ConvoyHUD : MonoBehaviour
         if (anyTarget)
         {
             float cardW = (noticeW - 4f) * 0.5f;
-            if (threatAvailable) DrawTacticalCard(cx, noticeY, cardW, noticeH, true, threat);
-            if (celebrationAvailable) DrawTacticalCard(cx + cardW + 4f, noticeY, cardW, noticeH, false, celebration);
+            if (leftAvailable) DrawTacticalCard(cx, noticeY, cardW, noticeH, true, leftTarget);
+            if (rightAvailable) DrawTacticalCard(cx + cardW + 4f, noticeY, cardW, noticeH, false, rightTarget);
             return;
         }
 

@@ -947,19 +947,19 @@ public sealed partial class ConvoyRun : MonoBehaviour
     /// </summary>
     private void AdvanceShot(ref Shot shot, Vector3 from, Vector3 to, float t0, float t1)
     {
-        Case staleCase = null;
-        float staleTime = 2f;
+        Case blockingCase = null;
+        float blockingTime = 2f;
         foreach (Case box in crates)
         {
             float crossing = CrossingCrate(from, to, box, t0, t1);
-            if (crossing >= staleTime) continue;
-            staleTime = crossing;
-            staleCase = box;
+            if (crossing >= blockingTime) continue;
+            blockingTime = crossing;
+            blockingCase = box;
         }
         float previousTime = -1f;
         while (shot.penetration > 0)
         {
-            float bestNormalized = staleTime;
+            float bestNormalized = blockingTime;
             int bestIndex = -1;
             for (int candidate = 0; candidate < foes.Count; candidate++)
             {
@@ -975,8 +975,8 @@ public sealed partial class ConvoyRun : MonoBehaviour
             }
             if (bestIndex < 0)
             {
-                if (staleCase == null) break;
-                StrikeCase(staleCase, Vector3.Lerp(from, to, staleTime), shot.velocity, shot.damage);
+                if (blockingCase == null) break;
+                StrikeCase(blockingCase, Vector3.Lerp(from, to, blockingTime), shot.velocity, shot.damage);
                 shot.penetration = 0;
                 return;
             }

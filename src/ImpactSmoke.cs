@@ -69,7 +69,7 @@ public sealed class ImpactSmoke : MonoBehaviour
         // impacts bypass this throttle, and they don't reset the timer.
         if (!(heavy && fatal) && Time.time - lastSmall < .075f) return;
         if (!(heavy && fatal)) lastSmall = Time.time;
-        bool rocket = weapon == 6;
+        bool prism = weapon == 6;
         int fragments = fatal ? (heavy ? 9 : 4) : 2;
         Vector3 side = Vector3.Cross(Vector3.up, incoming).normalized;
         for (int i = 0; i < fragments; i++)
@@ -79,26 +79,26 @@ public sealed class ImpactSmoke : MonoBehaviour
             // opens toward the shot's origin.
             Vector3 d = side * Mathf.Cos(angle) + Vector3.up * (.4f + Mathf.Sin(angle) * .58f) -
                         incoming * (.42f + .08f * (i % 4));
-            var vapor = new ParticleSystem.EmitParams
+            var particle = new ParticleSystem.EmitParams
             {
                 position = p + d * (fatal ? .13f : .055f),
                 velocity = d * (fatal ? (heavy ? 1.47f : .91f) : .61f),
-                startColor = rocket ? (i % 2 == 0 ? new Color(.14f,.22f,.33f,.71f) : new Color(.34f,.45f,.48f,.59f))
+                startColor = prism ? (i % 2 == 0 ? new Color(.14f,.22f,.33f,.71f) : new Color(.34f,.45f,.48f,.59f))
                                     : (i % 3 == 0 ? new Color(.43f,.39f,.32f,.64f) : new Color(.14f,.16f,.18f,.67f)),
                 startSize = fatal ? (heavy ? 1.48f : .8f) : .46f,
                 startLifetime = fatal ? (heavy ? .58f : .4f) : .21f,
                 rotation = i * 37 + p.z * 8
             };
-            plume.Emit(vapor, 1);
+            plume.Emit(particle, 1);
             if (fatal)
             {
                 // The same params are reused for the shard, so position and rotation carry over
                 // from the smoke puff and only the overwritten fields change.
-                vapor.velocity = d * (heavy ? 5.8f : 3.6f) + Vector3.up * (.9f + (i % 3) * .52f);
-                vapor.startLifetime = heavy ? .49f : .35f;
-                vapor.startSize = (heavy ? .25f : .14f) * (1 + (i % 3) * .1f);
-                vapor.startColor = i % 2 == 0 ? new Color(.38f,.19f,.095f) : new Color(.1f,.14f,.17f);
-                debris.Emit(vapor, 1);
+                particle.velocity = d * (heavy ? 5.8f : 3.6f) + Vector3.up * (.9f + (i % 3) * .52f);
+                particle.startLifetime = heavy ? .49f : .35f;
+                particle.startSize = (heavy ? .25f : .14f) * (1 + (i % 3) * .1f);
+                particle.startColor = i % 2 == 0 ? new Color(.38f,.19f,.095f) : new Color(.1f,.14f,.17f);
+                debris.Emit(particle, 1);
             }
         }
     }
@@ -109,7 +109,7 @@ public sealed class ImpactSmoke : MonoBehaviour
         {
             float angle = 2.39996f * i;
             Vector3 side = new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
-            var vapor = new ParticleSystem.EmitParams
+            var particle = new ParticleSystem.EmitParams
             {
                 position = at + side * (.55f + .11f * (i % 4)),
                 velocity = side * (2.1f + .41f * (i % 4)) + Vector3.up * (.35f + .2f * (i % 3)),
@@ -118,14 +118,14 @@ public sealed class ImpactSmoke : MonoBehaviour
                 startLifetime = .57f + .09f * (i % 5),
                 rotation = angle * Mathf.Rad2Deg
             };
-            plume.Emit(vapor, 1);
+            plume.Emit(particle, 1);
             // Extra lift is added on top of the smoke velocity, so shards rise faster than the
             // ring of smoke.
-            vapor.velocity += Vector3.up * (1.4f + .65f * (i % 4));
-            vapor.startColor = i % 3 == 0 ? new Color(.61f,.39f,.21f) : new Color(.19f,.22f,.24f);
-            vapor.startSize = .2f + .055f * (i % 3);
-            vapor.startLifetime = .48f;
-            debris.Emit(vapor, 1);
+            particle.velocity += Vector3.up * (1.4f + .65f * (i % 4));
+            particle.startColor = i % 3 == 0 ? new Color(.61f,.39f,.21f) : new Color(.19f,.22f,.24f);
+            particle.startSize = .2f + .055f * (i % 3);
+            particle.startLifetime = .48f;
+            debris.Emit(particle, 1);
         }
     }
 
