@@ -41,9 +41,9 @@ public sealed class ArmoryPreview : MonoBehaviour {
 
     private void LateUpdate() {
         if (!run || !studio) return;
-        // Module counts only trigger a redraw for weapon indices 7 and up; other weapons ignore
-        // module changes.
-        bool modulesChanged = run.Weapon >= 7 && (run.FanModules != fanModules || run.RailModules != railModules);
+        // Module counts only trigger a redraw for Nova and the weapons after it; other weapons
+        // ignore module changes.
+        bool modulesChanged = run.Weapon >= ConvoyRun.Nova && (run.FanModules != fanModules || run.RailModules != railModules);
         if (run.Weapon != equipped || modulesChanged) {
             equipped = run.Weapon; fanModules = run.FanModules; railModules = run.RailModules; changed = Time.unscaledTime;
             // Destroy is deferred to the end of the frame, so the old model is hidden first;

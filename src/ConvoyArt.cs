@@ -769,10 +769,9 @@ public static class ConvoyArt
         return crate;
     }
     // Every marching intruder stepping cycle, baked once per kind and model on first use
-    static readonly Mesh[,] marchPoses = new Mesh[2, 24];
+    static readonly Mesh[,] marchPoses = new Mesh[2, MarchFrames];
     /// <summary>
-    /// Must equal the second dimension of marchPoses (24). BakeMarchCycle fills, and MarchPose
-    /// indexes, exactly this many frames per model.
+    /// BakeMarchCycle fills, and MarchPose indexes, exactly this many frames per model.
     /// </summary>
     const int MarchFrames = 24;
     static readonly string[] GunNames = { "Fusil · standard", "Éventail · volée", "Perforant · glissière",

@@ -233,15 +233,15 @@ public sealed class ConvoyHUD : MonoBehaviour
         Fill(leftWaveRight, edge, waveW, 45f, Plate);
         float waveHeaderWidth = layout.Narrow ? 61f : 76f;
         Label(leftWaveRight + 9, edge + 3, waveHeaderWidth - 19, 28, "VAGUE", 12, Fog, TextAnchor.MiddleLeft, true);
-        Heading(leftWaveRight + waveHeaderWidth, edge + 2, waveW - waveHeaderWidth - 9, 29, run.Wave + " / " + 3, 22, Cream, TextAnchor.MiddleRight);
-        float segmentWidth = (waveW - 16f) / 3f;
-        for (int i = 0; i < 3; i++)
+        Heading(leftWaveRight + waveHeaderWidth, edge + 2, waveW - waveHeaderWidth - 9, 29, run.Wave + " / " + ConvoyRun.WavesPerLevel, 22, Cream, TextAnchor.MiddleRight);
+        float segmentWidth = (waveW - 16f) / ConvoyRun.WavesPerLevel;
+        for (int i = 0; i < ConvoyRun.WavesPerLevel; i++)
         {
             float x = leftWaveRight + 9f + i * segmentWidth;
             Fill(x, edge + 34f, segmentWidth - 3f, 3f, Rule);
             // Each of the three segments fills in turn. At Progress 0.5 the first is full, the
             // second half full (1.5 - 1) and the third empty.
-            Fill(x, edge + 34f, (segmentWidth - 3f) * Mathf.Clamp01(run.Progress * 3f - i), 3f, Orange);
+            Fill(x, edge + 34f, (segmentWidth - 3f) * Mathf.Clamp01(run.Progress * ConvoyRun.WavesPerLevel - i), 3f, Orange);
         }
         var pauseArea = new Rect(menuRight - rightMenuW, edge, rightMenuW, 45f);
         Fill(pauseArea.x, edge, rightMenuW, 45f, Plate);
@@ -264,7 +264,7 @@ public sealed class ConvoyHUD : MonoBehaviour
         }
         float squadTextW = inset + squadW - squadX - 7;
         Label(squadX, squadTop + 5, squadTextW, 17, "EFFECTIF", 11, Fog, TextAnchor.MiddleLeft, true);
-        Heading(squadX, squadTop + 20, squadTextW, 35, run.Count + " / " + 18, 25, Cream);
+        Heading(squadX, squadTop + 20, squadTextW, 35, run.Count + " / " + ConvoyRun.SquadCapacity, 25, Cream);
 
         float weaponW = Mathf.Min(294f, menuRight - inset - squadW - 5f);
         float weaponX = menuRight - weaponW;
@@ -286,7 +286,7 @@ public sealed class ConvoyHUD : MonoBehaviour
 
         Fill(waveX, edge, 81f, 29f, Plate);
         Label(waveX + 6, edge + 1, 36f, 22, "VAGUE", 10, Fog, TextAnchor.MiddleLeft, true);
-        Heading(waveX + 46, edge + 1, 29f, 22, run.Wave + "/" + 3, 17, Cream, TextAnchor.MiddleRight);
+        Heading(waveX + 46, edge + 1, 29f, 22, run.Wave + "/" + ConvoyRun.WavesPerLevel, 17, Cream, TextAnchor.MiddleRight);
         Fill(waveX + 6, edge + 23, 69f, 2f, Rule);
         // The short layout shows the same progress as a single bar instead of three segments.
         Fill(waveX + 6, edge + 23, 69f * run.Progress, 2f, Orange);
@@ -304,7 +304,7 @@ public sealed class ConvoyHUD : MonoBehaviour
         Fill(inset, squadTop, 3f, 39f, formationColor);
         DrawFormation(inset + 7, squadTop + 8, formationColor);
         Label(inset + 34, squadTop + 2, squadW - 39, 13, "EFFECTIF", 10, Fog, TextAnchor.MiddleLeft, true);
-        Heading(inset + 34, squadTop + 14, squadW - 39, 22, run.Count + " / " + 18, 17, Cream);
+        Heading(inset + 34, squadTop + 14, squadW - 39, 22, run.Count + " / " + ConvoyRun.SquadCapacity, 17, Cream);
         Fill(weaponX, squadTop, weaponW, 39, Plate);
         if (armory && armory.Portrait && Event.current.type == EventType.Repaint)
             GUI.DrawTexture(new Rect(weaponX + 3, squadTop + 2, 55, 35), armory.Portrait, ScaleMode.ScaleToFit, true);
@@ -328,9 +328,9 @@ public sealed class ConvoyHUD : MonoBehaviour
     private void DrawSectorState(float x, float y, float width, float height)
     {
         float segment = width * 0.5f;
-        Label(x + 8, y, segment - 8, height, "SECTEUR " + run.Level + "/" + 3, 11, Orange, TextAnchor.MiddleLeft, true);
+        Label(x + 8, y, segment - 8, height, "SECTEUR " + run.Level + "/" + ConvoyRun.LevelCount, 11, Orange, TextAnchor.MiddleLeft, true);
         // Three or fewer points of line integrity turn the readout to Danger.
-        Label(x + segment, y, segment - 8, height, "LIGNE " + run.LineIntegrity + "/" + 6, 11,
+        Label(x + segment, y, segment - 8, height, "LIGNE " + run.LineIntegrity + "/" + ConvoyRun.MaxLineIntegrity, 11,
             run.LineIntegrity <= 3 ? Danger : Mint, TextAnchor.MiddleRight, true);
     }
 

@@ -12,9 +12,9 @@ public sealed partial class ConvoyRun : MonoBehaviour
     private int decisionIndex;
     private bool threatBreachedThisWave;
     private float nextArrival;
-    private readonly Vector3[] previousFeet = new Vector3[18];
-    private readonly float[] recruitArrival = new float[18];
-    private readonly float[] recruitScale = new float[18];
+    private readonly Vector3[] previousFeet = new Vector3[SquadCapacity];
+    private readonly float[] recruitArrival = new float[SquadCapacity];
+    private readonly float[] recruitScale = new float[SquadCapacity];
     private readonly List<Foe> foes = new();
     private readonly List<Case> crates = new();
     private readonly List<Shot> shots = new();
@@ -76,7 +76,7 @@ public sealed partial class ConvoyRun : MonoBehaviour
     public float AdvanceFraction => squad ? squad.localPosition.z / AdvanceDistance : 0f;
     private float WaveDuration => 32f + Sector * 2f;
     private float DecisionTime(int index) => index == 0 ? 2f : 17.5f + Sector;
-    private int Sector => (Level - 1) * 3 + Wave - 1;
+    private int Sector => (Level - 1) * WavesPerLevel + Wave - 1;
     private float EstimatedDps
     {
         get
@@ -154,7 +154,7 @@ public sealed partial class ConvoyRun : MonoBehaviour
         if (decisionIndex <= 1 && arrivalTime >= DecisionTime(1)) hasLeftPriority = true;
         // Decisions recur at the same times in the next wave. Before a level's last wave, the
         // lookahead therefore extends into the next wave.
-        if (Wave < 3)
+        if (Wave < WavesPerLevel)
         {
             if (arrivalTime >= WaveDuration + DecisionTime(0)) hasRightPriority = true;
             if (arrivalTime >= WaveDuration + DecisionTime(1) + 1f) hasLeftPriority = true;
@@ -176,7 +176,7 @@ public sealed partial class ConvoyRun : MonoBehaviour
         int supply = Supplies[index];
         // With the squad already full, a beacon could add nobody, so a module or a special weapon
         // is offered instead.
-        if (supply == -1 && Count >= SquadCapacity)
+        if (supply == MultiplierCache && Count >= SquadCapacity)
             supply = RailModules < 2 ? 2 : (FanModules < 2 ? 1 : Nova + Sector % 3);
         // A maxed module is replaced by a special weapon on even indices and a surge on odd ones.
         if ((supply == 1 && FanModules == 2) || (supply == 2 && RailModules == 2))
@@ -186,14 +186,14 @@ public sealed partial class ConvoyRun : MonoBehaviour
         if (supply >= Nova && supply == Weapon) supply = Nova + ((supply - Nova + 1) % 3);
         bool urgent = Urgent[index];
         // This value is passed to SpawnCase as the crate's hand-off z.
-        float crateDuration = urgent ? 7.3f : supply == -1 && Sector == 0 ? 9f : 14.8f;
+        float crateDuration = urgent ? 7.3f : supply == MultiplierCache && Sector == 0 ? 9f : 14.8f;
         int crateHealth = Mathf.RoundToInt(3f + Sector * 4f * PressureScale);
         if (urgent) crateHealth += Mathf.RoundToInt(8f + Sector * 7f * PressureScale);
         if (index == 3 || index == 13)
             crateHealth += Mathf.RoundToInt((140f + 40f * Sector) * PressureScale);
         // The beacon always starts at factor 1. For weapon crates, SpawnCase turns crateHealth
         // into a price.
-        SpawnCase(side * WeaponLaneX, crateDuration, supply, supply == -1 ? 1 : crateHealth, urgent);
+        SpawnCase(side * WeaponLaneX, crateDuration, supply, supply == MultiplierCache ? 1 : crateHealth, urgent);
         int kind = index % 4 == 2 ? 2 : 1;
         // This is used as seconds. The threat is handed off that many seconds of travel before the
         // line: 4.7 when urgent, 9 otherwise.
@@ -279,7 +279,7 @@ public sealed partial class ConvoyRun : MonoBehaviour
             // dock time minus time already spent there.
             float seconds = reinforcement || box.express
                 ? box.entry.SecondsTo(zStart, -2.25f, OfferSpeed(box))
-                : box.entry.SecondsTo(zStart, OfferDockZ, OfferSpeed(box)) + 6f - box.timeAtDock;
+                : box.entry.SecondsTo(zStart, OfferDockZ, OfferSpeed(box)) + OfferLifetime - box.timeAtDock;
             target.title += "  ·  " + Mathf.Max(0, Mathf.CeilToInt(seconds)) + " s";
             target.fraction = reinforcement
                 ? Mathf.Clamp01((Count * box.hp) / (float)SquadCapacity)
@@ -574,7 +574,7 @@ public sealed partial class ConvoyRun : MonoBehaviour
         Foe foe = new Foe
         {
             view = view,
-            previousZ = 76f,
+            previousZ = ConvoyArt.EntryZ,
             lane = x,
             kind = kind,
             entry = new EntryTravel(handoffZ, breachDamage == 0 ? RegularEntrySeconds : DecisionEntrySeconds),
@@ -635,7 +635,7 @@ public sealed partial class ConvoyRun : MonoBehaviour
             maxHp = hp,
             express = express,
             entry = new EntryTravel(handoffZ, DecisionEntrySeconds),
-            previousZ = 76f,
+            previousZ = ConvoyArt.EntryZ,
             previousX = x,
             landingX = x,
         };

@@ -160,7 +160,7 @@ public sealed class RuptureView : MonoBehaviour
             };
             mirror = cameraObject.AddComponent<Camera>();
             mirror.enabled = false;
-            mirror.cullingMask = 1 << 28; // architecture statique du fond de port ; la flotte reste seulement dessinée
+            mirror.cullingMask = 1 << ConvoyArt.HarborReflectionLayer; // architecture statique du fond de port ; la flotte reste seulement dessinée
             mirror.clearFlags = CameraClearFlags.SolidColor;
             // The transparent clear leaves alpha zero wherever no architecture is drawn.
             mirror.backgroundColor = Color.clear;
@@ -176,7 +176,7 @@ public sealed class RuptureView : MonoBehaviour
             mirror.targetTexture = reflectedHarbor;
         }
 
-        float waterY = run.transform.position.y - 1.62f;
+        float waterY = run.transform.position.y + ConvoyArt.TideHeight;
         // Réflexion parfaitement verticale autour de la hauteur réelle de l'eau.
         Matrix4x4 reflection = Matrix4x4.Scale(new Vector3(1f, -1f, 1f));
         // Maps y to 2·waterY − y. With the run at y 0, waterY is −1.62, and a point at 0 lands at
