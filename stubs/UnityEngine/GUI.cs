@@ -13,11 +13,7 @@ namespace UnityEngine
         public static Event current { get; set; }
         public EventType type { get; set; }
         // In GUI space: the screen position taken through the inverse of GUI.matrix.
-        public Vector2 mousePosition
-        {
-            get => GUI.ToGui(screenPosition);
-            set => screenPosition = GUI.ToScreen(value);
-        }
+        public Vector2 mousePosition => GUI.ToGui(screenPosition);
     }
 
     public static class GUI

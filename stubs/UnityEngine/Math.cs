@@ -434,8 +434,6 @@ namespace UnityEngine
         Vector3 m_Center, m_Extents;
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
         public Vector3 center { get => m_Center; set => m_Center = value; }
-        internal Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        internal Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
         internal Vector3 min => m_Center - m_Extents;
         internal Vector3 max => m_Center + m_Extents;
         public void Expand(Vector3 amount) { m_Extents = m_Extents + amount * 0.5f; }

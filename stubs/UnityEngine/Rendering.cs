@@ -212,8 +212,8 @@ namespace UnityEngine
     {
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; set; }
+        public int height { get; set; }
     }
 
     public sealed class Texture2D : Texture
@@ -231,8 +231,6 @@ namespace UnityEngine
             this.format = format;
         }
         public int antiAliasing { get; set; } = 1;
-        public override int width { get; set; }
-        public override int height { get; set; }
         public RenderTextureFormat format { get; set; }
         public void Release() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
